@@ -29,6 +29,21 @@ public abstract class SetupTest : IDisposable
     readonly Dictionary<string, byte[]> codexFound = new Dictionary<string, byte[]>();
     readonly Dictionary<string, bool> codexDirsFound = new Dictionary<string, bool>();
 
+    /// <summary>
+    /// A fresh registry folder for the whole run (Mono reads MONO_REGISTRY_PATH once per process),
+    /// and the reg.exe stand-in, built beside the tests, first on PATH.
+    /// </summary>
+    static SetupTest()
+    {
+        string registry = Path.Combine(Path.GetTempPath(), "agentsetup-tests-registry");
+        if (Directory.Exists(registry))
+        {
+            Directory.Delete(registry, true);
+        }
+        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
+        Environment.SetEnvironmentVariable("PATH", AppDomain.CurrentDomain.BaseDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+    }
+
     protected SetupTest()
     {
         InstallDir = Path.Combine(Root, "inst");
