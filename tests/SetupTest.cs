@@ -22,6 +22,7 @@ public abstract class SetupTest : IDisposable
     protected static readonly string CodexFile = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "OpenAI", "Codex", "requirements.toml");
     protected static readonly string CodexBackup = CodexFile + ".pre-quilrai";
+    static readonly string CodexDir = Path.GetDirectoryName(CodexFile);
 
     protected readonly string Root = Path.Combine(Path.GetTempPath(), "agentsetup-" + Guid.NewGuid().ToString("N"));
     protected readonly string InstallDir;
@@ -51,7 +52,7 @@ public abstract class SetupTest : IDisposable
         Directory.CreateDirectory(Path.Combine(InstallDir, "hooks"));
         Directory.CreateDirectory(Path.Combine(Root, "sys", "Users", "Default"));
         Environment.SetEnvironmentVariable("SystemDrive", Path.Combine(Root, "sys"));
-        for (string dir = Path.GetDirectoryName(CodexFile); dir.EndsWith("Codex") || dir.EndsWith("OpenAI"); dir = Path.GetDirectoryName(dir))
+        foreach (string dir in new string[] { CodexDir, Path.GetDirectoryName(CodexDir) })
         {
             codexDirsFound[dir] = Directory.Exists(dir);
         }
