@@ -214,9 +214,14 @@ internal static class HookManager
         }
 
         string hooksFile = Path.Combine(cursorDir, "hooks.json");
-        // A missing, blank or unparsable file becomes an empty object, and the write below
-        // replaces the file with it.
-        Dictionary<string, object> root = LoadJsonObject(hooksFile) ?? new Dictionary<string, object>();
+        // A missing or blank file becomes an empty object. An unparsable or unreadable one is left
+        // as it is, and the profile is not counted.
+        Dictionary<string, object> root = LoadJsonObject(hooksFile);
+        if (root == null)
+        {
+            log("WARN: could not read " + hooksFile + " as a JSON object -- left untouched.");
+            return false;
+        }
         // An existing version is kept. Only an absent one is set to 1.
         if (!root.ContainsKey("version"))
         {
@@ -299,7 +304,12 @@ internal static class HookManager
         }
 
         string settingsFile = Path.Combine(claudeDir, "settings.json");
-        Dictionary<string, object> root = LoadJsonObject(settingsFile) ?? new Dictionary<string, object>();
+        Dictionary<string, object> root = LoadJsonObject(settingsFile);
+        if (root == null)
+        {
+            log("WARN: could not read " + settingsFile + " as a JSON object -- left untouched.");
+            return false;
+        }
         Dictionary<string, object> hooks = GetOrCreateDict(root, "hooks");
         foreach (KeyValuePair<string, bool> claudeEvent in ClaudeEvents)
         {
@@ -529,18 +539,22 @@ internal static class HookManager
         }
     }
 
+    /// <summary>
+    /// A missing or blank file gives an empty object; null means the file could not be read or
+    /// parsed as an object.
+    /// </summary>
     private static Dictionary<string, object> LoadJsonObject(string path)
     {
         if (!File.Exists(path))
         {
-            return null;
+            return new Dictionary<string, object>();
         }
         try
         {
             string raw = File.ReadAllText(path, Encoding.UTF8);
             if (string.IsNullOrWhiteSpace(raw))
             {
-                return null;
+                return new Dictionary<string, object>();
             }
             // MaxJsonLength is raised because the serializer's default limit would throw on large
             // settings files.

@@ -31,13 +31,11 @@ internal static class PacProxy
     /// </summary>
     public static void ApplyAllUsers(string pacUrl, Action<string> log)
     {
-        if (string.IsNullOrEmpty(pacUrl))
+        if (string.IsNullOrWhiteSpace(pacUrl))
         {
             log("PAC: no URL configured -- skipping apply.");
             return;
         }
-        // The URL is trimmed after the null/empty test, so a whitespace-only value passes that
-        // test and is then written as an empty string.
         pacUrl = pacUrl.Trim();
 
         int applied = 0, failed = 0, total = 0;

@@ -23,7 +23,7 @@ internal static class Program
             // An update run without a URL keeps the last applied one in force.
             string pacUrl = args.Length == 4 ? args[3] : PacProxy.ReadLastApplied(dataDir);
             PacProxy.ApplyAllUsers(pacUrl, log);
-            if (!string.IsNullOrEmpty(pacUrl))
+            if (!string.IsNullOrWhiteSpace(pacUrl))
             {
                 PacProxy.WriteLastApplied(dataDir, pacUrl);
             }

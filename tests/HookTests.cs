@@ -49,11 +49,13 @@ public class HookTests : SetupTest
     }
 
     [Fact]
-    public void InstallSkipsSharedHiddenAndUnconfiguredProfilesAndReplacesAnUnparsableFile()
+    public void InstallSkipsSharedHiddenAndUnconfiguredProfilesAndLeavesAnUnparsableFile()
     {
         string bob = Profile("bob");
         Directory.CreateDirectory(Path.Combine(bob, ".cursor"));
+        Directory.CreateDirectory(Path.Combine(bob, ".claude"));
         File.WriteAllText(Path.Combine(bob, ".cursor", "hooks.json"), "{ not json");
+        File.WriteAllText(Path.Combine(bob, ".claude", "settings.json"), "{ not json");
         string carol = Profile("carol");
         foreach (string name in new string[] { "Public", "Default", ".hidden" })
         {
@@ -62,7 +64,8 @@ public class HookTests : SetupTest
 
         Run("install", InstallDir, DataDir);
 
-        OnlyOwnedEntryFirst((Dictionary<string, object>)ReadJson(Path.Combine(bob, ".cursor", "hooks.json"))["hooks"], "preToolUse");
+        Assert.Equal("{ not json", File.ReadAllText(Path.Combine(bob, ".cursor", "hooks.json")));
+        Assert.Equal("{ not json", File.ReadAllText(Path.Combine(bob, ".claude", "settings.json")));
         Assert.False(Directory.Exists(Path.Combine(carol, ".cursor")));
         Assert.False(Directory.Exists(Path.Combine(carol, ".claude")));
         foreach (string name in new string[] { "Public", "Default", ".hidden" })
