@@ -130,8 +130,7 @@ internal static class CodexHooks
     /// </summary>
     static string LitCmd(string s)
     {
-        string path = (s ?? "").Replace("'", "").Replace(" ", "` ");
-        return "'" + path + "'";
+        return "'" + (s ?? "").Replace("'", "").Replace(" ", "` ") + "'";
     }
 
     static string BuildToml(string hooksDir, string client)

@@ -167,12 +167,11 @@ internal static class HookManager
 
         int deployed = 0;
         int scanned = 0;
-        string destination;
         foreach (string profileDir in EnumerateUserProfiles(log))
         {
             scanned++;
             // Each profile gets its own copy under <profile>\<OwnerTag>\scripts.
-            destination = Path.Combine(profileDir, OwnerTag, "scripts");
+            string destination = Path.Combine(profileDir, OwnerTag, "scripts");
             try
             {
                 CopyDirContents(sourceDir, destination);

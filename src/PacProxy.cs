@@ -349,8 +349,7 @@ internal static class PacProxy
             string sysDrive = System.Environment.GetEnvironmentVariable("SystemDrive");
             // Falls back to C: when SystemDrive is unset.
             if (string.IsNullOrEmpty(sysDrive)) sysDrive = "C:";
-            string p = Path.Combine(sysDrive + "\\", "Users", "Default");
-            return p;
+            return Path.Combine(sysDrive + "\\", "Users", "Default");
         }
         catch { return null; }
     }
