@@ -125,10 +125,10 @@ internal static class PacProxy
         // failed.
         if (!File.Exists(hive)) { log("PAC: no NTUSER.DAT in " + profile + " -- skipping."); return false; }
 
-        string sidTry = TryGetSidForProfile(profile);
-        if (sidTry != null && IsHiveLoaded(sidTry))
+        string sid = TryGetSidForProfile(profile);
+        if (sid != null && IsHiveLoaded(sid))
         {
-            return WriteAutoConfigUrl(@"HKEY_USERS\" + sidTry, pacUrl, profile, log);
+            return WriteAutoConfigUrl(@"HKEY_USERS\" + sid, pacUrl, profile, log);
         }
 
         // A fresh random name per call keeps concurrent or leftover mounts from colliding; twelve
@@ -159,10 +159,10 @@ internal static class PacProxy
         string hive = Path.Combine(profile, "NTUSER.DAT");
         if (!File.Exists(hive)) return false;
 
-        string sidTry = TryGetSidForProfile(profile);
-        if (sidTry != null && IsHiveLoaded(sidTry))
+        string sid = TryGetSidForProfile(profile);
+        if (sid != null && IsHiveLoaded(sid))
         {
-            return DeleteAutoConfigUrl(@"HKEY_USERS\" + sidTry, profile, log);
+            return DeleteAutoConfigUrl(@"HKEY_USERS\" + sid, profile, log);
         }
 
         string tempKey = "TelsalinAIPac_" + Guid.NewGuid().ToString("N").Substring(0, 12);
