@@ -79,13 +79,13 @@ internal static class CodexHooks
         {
             if (!File.Exists(reqPath))
             {
-                 log("Codex: no requirements.toml at " + reqPath + " -- nothing to remove.");
+                log("Codex: no requirements.toml at " + reqPath + " -- nothing to remove.");
             }
             else
             {
                 if (!IsOurs(reqPath))
                 {
-                     log("Codex: requirements.toml at " + reqPath + " is not Telsalin-owned -- left untouched.");
+                    log("Codex: requirements.toml at " + reqPath + " is not Telsalin-owned -- left untouched.");
                     return;
                 }
                 File.Delete(reqPath);
